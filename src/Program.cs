@@ -93,9 +93,9 @@ namespace satin_queue_process
                             {
                                 fi.Refresh();
                                 if (fi.Exists)
-                                    if (fi.Name.Substring(0, 5).ToLower() != pre)
+                                    if (fi.Name.Substring(0, Math.Min(5, fi.Name.Length)).ToLower() != pre)
                                     {
-                                        pre = fi.Name.Substring(0, 5).ToLower();
+                                        pre = fi.Name.Substring(0, Math.Min(5, fi.Name.Length)).ToLower();
                                         if (!t.ContainsKey(pre))
                                         {
                                             g.WriteLog("Creating Thread " + pre);
@@ -161,7 +161,7 @@ namespace satin_queue_process
             DirectoryInfo d = new DirectoryInfo(@".\queue");
             d.Refresh();
 
-            FileInfo[] f = d.GetFiles("*" + (String)o + "*");
+            FileInfo[] f = d.GetFiles(((String)o).Length < 5 ? (String)o : (String)o + "*");
 
             foreach (FileInfo f0 in f)
             {

@@ -46,15 +46,16 @@ namespace satin_queue_process.Tests
         public void QueueRunsEachFileAndOnePrefixOneAfterAnother()
         {
             string mark = "/bin/sh -c \"echo start >> marks.txt; sleep 1; echo end >> marks.txt\"";
-            string work = Queue(NewFolder(), "aaaaa1.txt", mark, "aaaaa2.txt", mark,
-                "bbbbb1.txt", "/bin/sh -c \"echo other > other.txt\"");
+            string work = Queue(NewFolder(), "aaaaa1.txt", mark, "aaaaa2bbbbb.txt", mark, "aaaaa3bbbbb.txt", mark,
+                "bbbbb1.txt", "/bin/sh -c \"echo other > other.txt\"", "ab", "/bin/sh -c \"echo short > short.txt\"");
 
             Run(work);
 
-            Assert.Equal(new[] { "start", "end", "start", "end" }, File.ReadAllLines(Path.Combine(work, "marks.txt")));
+            Assert.Equal(new[] { "start", "end", "start", "end", "start", "end" }, File.ReadAllLines(Path.Combine(work, "marks.txt")));
             Assert.True(File.Exists(Path.Combine(work, "other.txt")));
+            Assert.True(File.Exists(Path.Combine(work, "short.txt")));
             Assert.Empty(Directory.GetFiles(Path.Combine(work, "queue")));
-            Assert.Equal(new[] { "aaaaa1.txt", "aaaaa2.txt", "bbbbb1.txt" },
+            Assert.Equal(new[] { "aaaaa1.txt", "aaaaa2bbbbb.txt", "aaaaa3bbbbb.txt", "ab", "bbbbb1.txt" },
                 Directory.GetFiles(Path.Combine(work, "queue", "archive")).Select(Path.GetFileName).OrderBy(n => n));
         }
 
