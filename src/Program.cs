@@ -190,14 +190,14 @@ namespace satin_queue_process
 
                         g.WriteLog("command to execute: " + command);
 
-                        ProcessStartInfo startInfo = new ProcessStartInfo(command.Split(' ')[0]);
-                        startInfo.Arguments = command.Substring(command.Split(' ')[0].Length);
+                        String program = command.StartsWith("\"") ? command.Substring(0, command.IndexOf('"', 1) + 1) : command.Split(' ')[0];
+                        ProcessStartInfo startInfo = new ProcessStartInfo(program.Trim('"'));
+                        startInfo.Arguments = command.Substring(program.Length);
                         startInfo.UseShellExecute = false;
                         startInfo.CreateNoWindow = true;
 
-                        Process p = Process.Start(startInfo);
-
-                        p.WaitForExit();
+                        using (Process p = Process.Start(startInfo))
+                            p.WaitForExit();
 
                     }
                 }
@@ -210,7 +210,7 @@ namespace satin_queue_process
                     {
                         try
                         {
-                            f0.MoveTo(@".\queue\archive\" + f0.Name);
+                            f0.MoveTo(@".\queue\error\" + f0.Name);
                         }
                         catch (Exception)
                         {

@@ -86,7 +86,7 @@ namespace satin_queue_process.Tests
         }
 
         [Fact]
-        public void FailedCommandIsLoggedAndArchivedAndItsPrefixGoesOn()
+        public void FailedCommandIsLoggedAndMovedToErrorAndItsPrefixGoesOn()
         {
             string work = Queue(NewFolder(), "ccccc1.txt", "/no/such/program",
                 "ccccc2.txt", "/bin/sh -c \"echo ran > ran.txt\"");
@@ -94,7 +94,7 @@ namespace satin_queue_process.Tests
             Run(work);
 
             Assert.Contains("file exception", File.ReadAllText(Path.Combine(work, "queue.txt")));
-            Assert.True(File.Exists(Path.Combine(work, "queue", "archive", "ccccc1.txt")));
+            Assert.True(File.Exists(Path.Combine(work, "queue", "error", "ccccc1.txt")));
             Assert.True(File.Exists(Path.Combine(work, "ran.txt")));
         }
     }
