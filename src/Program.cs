@@ -8,7 +8,7 @@ namespace satin_queue_process
 {
     class Program
     {
-        private static Dictionary<string, Thread> t = new Dictionary<string, Thread>();
+        private static Dictionary<string, Thread> threads = new Dictionary<string, Thread>();
 
         private static Library.G g;
 
@@ -61,21 +61,21 @@ namespace satin_queue_process
                     {
                         DirectoryInfo d = new DirectoryInfo(@".\queue");
                         d.Refresh();
-                        FileInfo[] f = d.GetFiles();
+                        FileInfo[] files = d.GetFiles();
 
-                        g.WriteLog(f.Length.ToString() + " files found to process");
+                        g.WriteLog(files.Length.ToString() + " files found to process");
                         
-                        if (f.Length == 0)
+                        if (files.Length == 0)
                         {
                             Thread.Sleep(2000);
                             d.Refresh();
-                            f = d.GetFiles();
-                            if (f.Length == 0)
+                            files = d.GetFiles();
+                            if (files.Length == 0)
                             {
                                 keepRunning = false;
-                                foreach (Thread t0 in t.Values)
+                                foreach (Thread thread in threads.Values)
                                 {
-                                    if (t0.IsAlive)
+                                    if (thread.IsAlive)
                                         keepRunning = true;
                                 }
 
@@ -86,41 +86,41 @@ namespace satin_queue_process
                             }
                         }
 
-                        String pre = "*****";
-                        foreach (FileInfo fi in f)
+                        String prefix = "*****";
+                        foreach (FileInfo fi in files)
                         {
                             try
                             {
                                 fi.Refresh();
                                 if (fi.Exists)
-                                    if (fi.Name.Substring(0, Math.Min(5, fi.Name.Length)).ToLower() != pre)
+                                    if (fi.Name.Substring(0, Math.Min(5, fi.Name.Length)).ToLower() != prefix)
                                     {
-                                        pre = fi.Name.Substring(0, Math.Min(5, fi.Name.Length)).ToLower();
-                                        if (!t.ContainsKey(pre))
+                                        prefix = fi.Name.Substring(0, Math.Min(5, fi.Name.Length)).ToLower();
+                                        if (!threads.ContainsKey(prefix))
                                         {
-                                            g.WriteLog("Creating Thread " + pre);
+                                            g.WriteLog("Creating Thread " + prefix);
 
-                                            Thread T = new Thread(new ParameterizedThreadStart(Program.Run));
-                                            T.Start(pre);
+                                            Thread thread = new Thread(new ParameterizedThreadStart(Program.Run));
+                                            thread.Start(prefix);
 
-                                            t.Add(pre, T);
+                                            threads.Add(prefix, thread);
                                         }
                                         else
                                         {
-                                            if (!t[pre].IsAlive)
+                                            if (!threads[prefix].IsAlive)
                                             {
                                                 try
                                                 {
-                                                    t[pre].Abort();
+                                                    threads[prefix].Abort();
                                                 }
                                                 catch { }
 
-                                                Thread T = new Thread(new ParameterizedThreadStart(Program.Run));
-                                                T.Start(pre);
+                                                Thread thread = new Thread(new ParameterizedThreadStart(Program.Run));
+                                                thread.Start(prefix);
 
-                                                g.WriteLog("Starting Thread " + pre);
+                                                g.WriteLog("Starting Thread " + prefix);
 
-                                                t[pre] = T;
+                                                threads[prefix] = thread;
                                             }
                                         }
                                     }
@@ -132,7 +132,7 @@ namespace satin_queue_process
                             }
                         }
 
-                        if (f.Length != 0)
+                        if (files.Length != 0)
                             Thread.Sleep(1 * 1000);
                     }
                     catch (Exception e2)
@@ -154,37 +154,37 @@ namespace satin_queue_process
 
         }
 
-        private static void Run(Object o)
+        private static void Run(Object prefix)
         {
-            g.WriteLog("Thread Start: " + (String)o);
+            g.WriteLog("Thread Start: " + (String)prefix);
 
             DirectoryInfo d = new DirectoryInfo(@".\queue");
             d.Refresh();
 
-            FileInfo[] f = d.GetFiles(((String)o).Length < 5 ? (String)o : (String)o + "*");
+            FileInfo[] files = d.GetFiles(((String)prefix).Length < 5 ? (String)prefix : (String)prefix + "*");
 
-            foreach (FileInfo f0 in f)
+            foreach (FileInfo file in files)
             {
                 try
                 {
-                    f0.Refresh();
+                    file.Refresh();
 
-                    if (f0.Exists)
+                    if (file.Exists)
                     {
-                        g.WriteLog("processing: " + f0.Name);
+                        g.WriteLog("processing: " + file.Name);
 
-                        String command = File.ReadAllText(f0.FullName);
+                        String command = File.ReadAllText(file.FullName);
 
-                        f0.Refresh();
-                        if (f0.Exists)
+                        file.Refresh();
+                        if (file.Exists)
                         {
                             try
                             {
-                                f0.MoveTo(@".\queue\archive\" + f0.Name);
+                                file.MoveTo(@".\queue\archive\" + file.Name);
                             }
                             catch (Exception)
                             {
-                                f0.Delete();
+                                file.Delete();
                             }
                         }
 
@@ -205,16 +205,16 @@ namespace satin_queue_process
                 {
                     g.WriteLog("file exception: " + e.Message);
                     Thread.Sleep(1 * 1000);
-                    f0.Refresh();
-                    if (f0.Exists)
+                    file.Refresh();
+                    if (file.Exists)
                     {
                         try
                         {
-                            f0.MoveTo(@".\queue\error\" + f0.Name);
+                            file.MoveTo(@".\queue\error\" + file.Name);
                         }
                         catch (Exception)
                         {
-                            f0.Delete();
+                            file.Delete();
                         }
                     }
 
@@ -223,7 +223,7 @@ namespace satin_queue_process
                 }
             }
 
-            if (f.Length != 0)
+            if (files.Length != 0)
                 Thread.Sleep(1 * 1000);
 
         }
